@@ -1,0 +1,1 @@
+CREATE TABLE NotificationExcludeList (DocType INT NULL, TemplateID BIGINT NULL, AllowNotifyOnlyUsers BIT NULL);

@@ -29,7 +29,6 @@ namespace NotificationHost
 
     public static class Program
     {
-        // Does the SelraNia server's part: fills its caches and session from the XML file, then asks the plug-in.
         public static void Main(string[] args)
         {
             Host host;

@@ -14,14 +14,12 @@ namespace SelraNia.Common.Entities
 
         public EmailNotificationOptionsEnum GetDelegateEmailNotificationOptions(long delegateID)
         {
-            var principal = Delegates.Find(x => x.EntityID == delegateID);
-            return principal == null ? EmailNotificationOptionsEnum.None : principal.EmailNotificationOptions;
+            return (Delegates.Find(x => x.EntityID == delegateID) ?? new Principal()).EmailNotificationOptions;
         }
 
         public EmailNotificationOptionsEnum GetDelegateDocumentsEmailNotificationOptions(long delegateID)
         {
-            var principal = Delegates.Find(x => x.EntityID == delegateID);
-            return principal == null ? EmailNotificationOptionsEnum.None : principal.DocumentsEmailNotificationOptions;
+            return (Delegates.Find(x => x.EntityID == delegateID) ?? new Principal()).DocumentsEmailNotificationOptions;
         }
     }
 

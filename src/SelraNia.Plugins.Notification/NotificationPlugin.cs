@@ -297,7 +297,7 @@ namespace SelraNia.Plugins.Notification
             _excludeList.Clear();
 		    using (var connection = new SelraNiaData())
             {
-                foreach (var item in connection.GetTable<T>().Select(x => x))
+                foreach (var item in connection.GetTable<T>())
                 {
                     list.Add(item);
                 }
